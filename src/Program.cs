@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Alias.Core;
 using Clip = System.Windows.Forms.Clipboard;
@@ -8,10 +9,48 @@ namespace Alias;
 /// <summary>Headless features, for diagnosing on another machine without clicks. Every one writes its result to the feature log.</summary>
 public static class Program
 {
-  /// <summary>
-  /// Program.cs: Locked is declared here but is not used in the code shown.
-  /// </summary>
+  /// <summary>The exit code when the trial has ended and nothing was done.</summary>
   const int Locked = 2;
+
+  /// <summary>The options that <see cref="Feature"/> handles; any other start opens the window.</summary>
+  static readonly string[] Features = ["--roundtrip", "--flush", "--status", "--save-text", "--add", "--import", "--profile-new",
+    "--export", "--profile-on", "--profile-off", "--history", "--restore-version", "--check", "--keep", "--revert", "--test"];
+
+  static readonly JsonSerializerOptions Shown = new() { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+
+  [STAThread]
+  public static int Main(string[] args)
+  {
+    // The elevated helper that writes the real hosts file for Saver.
+    if (args is [Saver.HelperOption, var bytesFile, var op, var expectedSha, var resultFile]) return Saver.Helper(bytesFile, op, expectedSha, resultFile);
+    if (args.Length == 0 || !Features.Contains(args[0]))
+    {
+      Window();
+      return 0;
+    }
+
+    var feature = args[0];
+    string? after(string option, int n) => Array.IndexOf(args, option) is var at and >= 0 && at + n < args.Length ? args[at + n] : null;
+    int report(object result, bool ok)
+    {
+      Console.WriteLine(JsonSerializer.Serialize(result, Shown));
+      try { File.AppendAllText(Path.Combine(Paths.DataDir, "features.log"), $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {feature} {JsonSerializer.Serialize(result)}{Environment.NewLine}"); }
+      catch (Exception e) { Console.Error.WriteLine("The feature log could not be written: " + e.Message); }
+      return ok ? 0 : 1;
+    }
+    int saved(SaveResult result) => report(result, result.Ok) is var code && result.Code == "locked" ? Locked : code;
+    try { return Feature(feature, after, report, saved); }
+    catch (Exception e) { return report(new { error = e.Message }, false); }
+  }
+
+  /// <summary>The window and the tray. Kept apart so that the headless features never touch WPF.</summary>
+  [MethodImpl(MethodImplOptions.NoInlining)]
+  static void Window()
+  {
+    var app = new App();
+    app.InitializeComponent();
+    app.Run();
+  }
 
   /// <summary>Runs one headless feature and reports its outcome; the return value is the exit code.</summary>
   static int Feature(string feature, Func<string, int, string?> after, Func<object, bool, int> report, Func<SaveResult, int> saved)
@@ -41,7 +80,7 @@ public static class Program
     // Every feature past this point works on a headless workspace backed by the database.
     using var db = new Db();
     var ws = new Workspace(db);
-    ws.Start(headless: true);
+    ws.Start(Licensing.Full);
     switch (feature)
     {
       case "--status":
@@ -68,7 +107,7 @@ public static class Program
       case "--add":
         var addition = ws.AddLines($"{Need(1)} {Need(2).Replace(',', ' ')}", Need(1), after("--group", 1) ?? "");
         var added = addition.added;
-        var addWarnings = addition.warnings;
+        var addWarnings = addition.rejected;
         // If nothing was added, the warnings are reported as a failure and no save is attempted.
         return added == 0 ? report(new { warnings = addWarnings }, false)
           : saved(Sync(ws.Save()));

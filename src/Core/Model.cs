@@ -266,3 +266,28 @@ public static class Diff
         return string.Join("\n", shown);
     }
 }
+
+/// <summary>A problem found on one line of the file; <paramref name="Line"/> is 0-based.</summary>
+public sealed record Issue(bool Error, int Line, string Message, bool Conflict);
+
+/// <summary>One line that gives a name its address, and the profile it is in ("" for none).</summary>
+public sealed record Side(string Group, string Ip, int Line);
+
+/// <summary>A name that profiles send to different addresses.</summary>
+public sealed record Conflict(string Name, List<Side> Sides);
+
+/// <summary>What came of a write to the hosts file.</summary>
+public sealed class SaveResult
+{
+    public bool Ok { get; set; }
+    /// <summary>"" when nothing stood in the way, else why: "locked", "invalid", "blocked", "changed", "conflict", "declined", "cancelled".</summary>
+    public string Code { get; set; } = "";
+    public string Message { get; set; } = "";
+    public List<Conflict> Conflicts { get; set; } = [];
+    /// <summary>The Windows permission prompt was refused.</summary>
+    public bool Declined { get; set; }
+    /// <summary>The steps the write took, one line each.</summary>
+    public List<string> Log { get; set; } = [];
+    public bool PermissionsKept { get; set; }
+    public string Lookup { get; set; } = "";
+}

@@ -187,7 +187,7 @@ public sealed class ImportPreview
 
         foreach (var line in HostsDoc.Parse(text).Lines)
         {
-            if (line.Kind == LineKind.Off)
+            if (line.Kind == LineKind.Disabled)
             {
                 // A switched-off line keeps its status: bringing an archive in
                 // with a computer must not turn archived rules on.

@@ -601,8 +601,8 @@ public sealed class Workspace(Db db)
         {
             string line = raw.Trim('\r', ' ', '\t');
             if (line == "") continue;
-            HostLine parsed = HostLine.Parse(line);
-            if (parsed.Kind is LineKind.Entry or LineKind.Off or LineKind.Comment)
+            HostLine parsed = HostLine.Parse(line, "");
+            if (parsed.Kind is LineKind.Entry or LineKind.Disabled or LineKind.Comment)
             {
                 got.Add(line);
             }
@@ -641,10 +641,10 @@ public sealed class Workspace(Db db)
     public string Test(string name)
     {
         var answers = Saver.Resolve(name, 5000);
-        var want = HostsDoc.Parse(DiskText).Active().Where(a => Hosts.NameKey(a.name) == Hosts.NameKey(name))
+        var want = HostsDoc.Parse(DiskText).Active().Where(a => Hosts.NameKey(a.Host) == Hosts.NameKey(name))
             // The first saved entry of each address kind.
-            .GroupBy(a => Hosts.IsV6(a.ip)).Select(g => g.First()).ToList();
-        var would = Doc.Active().Where(a => Hosts.NameKey(a.name) == Hosts.NameKey(name)).Select(a => Hosts.IpKey(a.ip)).Distinct().ToList();
+            .GroupBy(a => Hosts.IsV6(a.Ip)).Select(g => g.First()).ToList();
+        var would = Doc.Active().Where(a => Hosts.NameKey(a.Host) == Hosts.NameKey(name)).Select(a => Hosts.IpKey(a.Ip)).Distinct().ToList();
 
         string whole = answers.Count == 0
             ? $"{name} does not resolve to anything on this PC right now."
@@ -657,8 +657,8 @@ public sealed class Workspace(Db db)
                 (answers.Count == 0 ? "" : " That does not come from the hosts file: no line that is switched on in the saved file names it, so the answer is from DNS.") +
                 (would.Count > 0 ? $" Your unsaved changes would send it to {string.Join(" and ", would)} once saved." : "") + copy;
         }
-        var wantKeys = want.Select(s => Hosts.IpKey(s.ip)).ToList();
-        string names = string.Join(" and ", want.Select(s => $"line {s.begin + 1} ({Hosts.IpKey(s.ip)})"));
+        var wantKeys = want.Select(s => Hosts.IpKey(s.Ip)).ToList();
+        string names = string.Join(" and ", want.Select(s => $"line {s.Line + 1} ({Hosts.IpKey(s.Ip)})"));
         // Any one of the saved addresses appearing among the answers counts as a match; the two
         // kinds are not both required.
         bool match = wantKeys.Any(answers.Contains);
@@ -668,5 +668,4 @@ public sealed class Workspace(Db db)
     }
 }
 
-public enum LineKind { Blank, Comment, Entry, Off, Begin, End, Invalid }
 public enum DiffOp { Same, Add, Remove }

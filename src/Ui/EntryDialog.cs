@@ -114,6 +114,25 @@ public sealed class LinesDialog : DialogBase
 {
     readonly TextBox _box;
 
+    LinesDialog(Window owner, string title, string caption, string initial, string okLabel) : base(owner, title, 640)
+    {
+        _box = new TextBox
+        {
+            Text = initial, FontFamily = Kit.Mono, Height = 320, AcceptsReturn = true, AcceptsTab = true, TextWrapping = TextWrapping.NoWrap,
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+        };
+        Body.Children.Add(Field(caption, _box, "One hosts-file line each: an address, then its names. A line starting with # stays in, switched off or as a comment."));
+        OkButton.Content = okLabel;
+        Loaded += Ready;
+    }
+
+    /// <summary>The lines as accepted, or null on cancel.</summary>
+    public static string? Ask(Window owner, string title, string caption, string initial, string ok)
+    {
+        var d = new LinesDialog(owner, title, caption, initial, ok);
+        return d.ShowDialog() == true ? d.Value : null;
+    }
+
     public string Value
     {
         get

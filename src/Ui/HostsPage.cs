@@ -153,7 +153,7 @@ sealed class HostsColorizer : DocumentColorizingTransformer
             case LineKind.Begin: case LineKind.End:
                 Tint(0, len, Kit.Accent, bold: true);
                 break;
-            case LineKind.Off:
+            case LineKind.Disabled:
                 Tint(0, len, Kit.Faint);
                 break;
             case LineKind.Entry:

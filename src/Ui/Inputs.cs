@@ -42,4 +42,14 @@ public static class Inputs
             if (Scroller(VisualTreeHelper.GetChild(root, i)) is { } found) return found;
         return null;
     }
+
+    /// <summary>The nearest <typeparamref name="T"/> at or above what was hit, or null.</summary>
+    public static T? Up<T>(object? source) where T : DependencyObject
+    {
+        var at = source as DependencyObject;
+        // Text runs and other content elements are not in the visual tree, so their way up is the
+        // logical one.
+        while (at is not null and not T) at = at is Visual ? VisualTreeHelper.GetParent(at) : LogicalTreeHelper.GetParent(at);
+        return at as T;
+    }
 }

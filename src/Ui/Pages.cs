@@ -54,7 +54,7 @@ namespace Alias.Ui
             var wholePills = Kit.Pills(new[] { ("Changes only", 0), ("Whole file", 1) },
                 _whole ? 1 : 0, v => { _whole = v == 1; ShowVersion(); });
 
-            var list = Kit.Card(_versions, pad: 8);
+            var list = Kit.Card(_versions, padding: 8);
 
             _rightTitle.Margin = new Thickness(52, 0, 0, 0);
             _leftTitle.Margin = new Thickness(52, 0, 0, 0);
@@ -89,7 +89,7 @@ namespace Alias.Ui
             var inner = new Grid();
             inner.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(330) });
             inner.ColumnDefinitions.Add(new ColumnDefinition());
-            var right = Kit.Card(material, pad: 16);
+            var right = Kit.Card(material, padding: 16);
             right.Margin = new Thickness(14, 0, 0, 0);
             Grid.SetColumn(right, 1);
             inner.Children.Add(list);
@@ -339,7 +339,7 @@ namespace Alias.Ui
             }, (_, c) => c == 0 ? Kit.Fg : Kit.Dim);
         }
 
-        private static void Open(string? path)
+        internal static void Open(string? path)
         {
             // Shell execute opens a folder path in Explorer; the returned process handle is not
             // needed and is disposed at once. Failures are only logged.
