@@ -30,10 +30,10 @@ public sealed class LicencePage : PageBase
         buy.Click += (_, _) => SettingsPage.Open(Licensing.StoreUrl);
         var manage = Kit.Ghost("Manage your licence");
         manage.Click += (_, _) => SettingsPage.Open(Licensing.ManageUrl);
-        var install = new Button { Content = "Install" };
+        var install = new Button { Content = "Install", HorizontalAlignment = HorizontalAlignment.Left };
         install.Click += async (_, _) => await Install();
 
-        _update = Kit.Titled("A newer Alias", Kit.Stack(10, _updateText, Kit.Line_(10, install, _updateNote)));
+        _update = Kit.Titled("A newer Alias", Kit.Stack(10, _updateText, install, _updateNote));
         Content = Kit.Stack(14,
             Kit.Card(Kit.Stack(6, _state, _message, _version), 20),
             Kit.Titled("Licence key", Kit.Stack(10, Kit.Line_(10, _key, activate), _note, Kit.Line_(10, buy, manage))),
