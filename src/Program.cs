@@ -30,7 +30,11 @@ public static class Program
     }
 
     var feature = args[0];
-    string? after(string option, int n) => Array.IndexOf(args, option) is var at and >= 0 && at + n < args.Length ? args[at + n] : null;
+    string? after(string option, int n)
+    {
+      int at = Array.IndexOf(args, option);
+      return at >= 0 && at + n < args.Length ? args[at + n] : null;
+    }
     int report(object result, bool ok)
     {
       Console.WriteLine(JsonSerializer.Serialize(result, Shown));
@@ -38,7 +42,11 @@ public static class Program
       catch (Exception e) { Console.Error.WriteLine("The feature log could not be written: " + e.Message); }
       return ok ? 0 : 1;
     }
-    int saved(SaveResult result) => report(result, result.Ok) is var code && result.Code == "locked" ? Locked : code;
+    int saved(SaveResult result)
+    {
+      int code = report(result, result.Ok);
+      return result.Code == "locked" ? Locked : code;
+    }
     try { return Feature(feature, after, report, saved); }
     catch (Exception e) { return report(new { error = e.Message }, false); }
   }
