@@ -16,7 +16,7 @@ public static class Program
   static readonly string[] Features = ["--roundtrip", "--flush", "--status", "--save-text", "--add", "--import", "--profile-new",
     "--export", "--profile-on", "--profile-off", "--history", "--restore-version", "--check", "--keep", "--revert", "--test"];
 
-  static readonly JsonSerializerOptions Shown = new() { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
+  static readonly JsonSerializerOptions Printed = new() { WriteIndented = true, Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
 
   [STAThread]
   public static int Main(string[] args)
@@ -37,7 +37,7 @@ public static class Program
     }
     int report(object result, bool ok)
     {
-      Console.WriteLine(JsonSerializer.Serialize(result, Shown));
+      Console.WriteLine(JsonSerializer.Serialize(result, Printed));
       try { File.AppendAllText(Path.Combine(Paths.DataDir, "features.log"), $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {feature} {JsonSerializer.Serialize(result)}{Environment.NewLine}"); }
       catch (Exception e) { Console.Error.WriteLine("The feature log could not be written: " + e.Message); }
       return ok ? 0 : 1;
