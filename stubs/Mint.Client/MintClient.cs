@@ -1,6 +1,11 @@
 // Stand-in for the maker's licence client (namespace Mint.Client), which no package registry
-// here serves. It keeps the trial for real, from its start in the data folder, and has no licence
-// server behind it: every key is refused, no licence is ever made and no update is offered.
+// here serves. It keeps the trial for real, and has no licence server behind it: every key is
+// refused, no licence is ever made and no update is offered. The trial's start is kept as
+// TrialStart under TrialRegistryKey in the current user's registry where there is a registry
+// (Windows), and in the data folder's file "trial" where there is not; a start that cannot be
+// read or kept ends the trial.
+using Microsoft.Win32;
+
 namespace Mint.Client;
 
 public enum LicenceState { Licensed, Trial, TrialEnded, Revoked, Stale, NotCovered, Expired, Unverifiable }
@@ -43,22 +48,37 @@ public sealed class MintOptions
 
 public sealed class MintClient(MintOptions options)
 {
-    /// <summary>The trial starts on the first status asked for; its start is kept in the data folder.</summary>
+    /// <summary>The trial starts on the first status asked for.</summary>
     public LicenceStatus GetStatus()
     {
-        var file = Path.Combine(options.DataDirectory, "trial");
         var now = options.Clock();
-        if (!File.Exists(file))
-        {
-            Directory.CreateDirectory(options.DataDirectory);
-            File.WriteAllText(file, now.ToUnixTimeSeconds().ToString());
-        }
-        var start = DateTimeOffset.FromUnixTimeSeconds(long.Parse(File.ReadAllText(file).Trim()));
-        // A clock set earlier than the trial's start is a clock set back.
+        DateTimeOffset start;
+        try { start = DateTimeOffset.FromUnixTimeSeconds(TrialStart(now.ToUnixTimeSeconds())); }
+        catch (Exception) { start = DateTimeOffset.MaxValue; }
+        // A clock set earlier than the trial's start is a clock set back; a start that cannot be
+        // read counts as one.
         var left = now < start ? 0 : (int)Math.Ceiling(options.TrialDays - (now - start).TotalDays);
         return left > 0
             ? new LicenceStatus(LicenceState.Trial, $"The trial has {left} day{(left == 1 ? "" : "s")} left.") { TrialDaysLeft = left }
             : new LicenceStatus(LicenceState.TrialEnded, "The trial has ended.");
+    }
+
+    // The kept start in Unix seconds; the first call keeps now as the start.
+    long TrialStart(long now)
+    {
+        if (OperatingSystem.IsWindows())
+        {
+            using var key = Registry.CurrentUser.CreateSubKey(options.TrialRegistryKey);
+            if (key.GetValue("TrialStart") is null) key.SetValue("TrialStart", now, RegistryValueKind.QWord);
+            return (long)key.GetValue("TrialStart")!;
+        }
+        var file = Path.Combine(options.DataDirectory, "trial");
+        if (!File.Exists(file))
+        {
+            Directory.CreateDirectory(options.DataDirectory);
+            File.WriteAllText(file, now.ToString());
+        }
+        return long.Parse(File.ReadAllText(file).Trim());
     }
 
     public Task<MintResult> RefreshAsync() => Task.FromResult(new MintResult { Success = true, Status = GetStatus() });
