@@ -58,6 +58,7 @@ public sealed class HostLineTests
         Assert.True(Hosts.IsIp("fe80::1"));
         Assert.False(Hosts.IsIp("01.2.3.4"));
         Assert.False(Hosts.IsIp("1.2.3"));
+        Assert.False(Hosts.IsIp("\u0661.\u0662.\u0663.\u0664"));
         Assert.False(Hosts.IsIp("1.2.3.4:80"));
         Assert.Equal("::1", Hosts.IpKey("0:0::1"));
         Assert.Equal("example.com", Hosts.NameKey("Example.COM."));

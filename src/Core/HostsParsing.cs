@@ -183,9 +183,9 @@ public sealed class HostLine
 public static class Hosts
 {
     /// <summary>
-    /// Digits only, four parts; range and leading zeros are checked in TryIp.
+    /// ASCII digits only, four parts; range and leading zeros are checked in TryIp.
     /// </summary>
-    private static readonly Regex V4 = new(@"^\d{1,3}(\.\d{1,3}){3}$", RegexOptions.Compiled);
+    private static readonly Regex V4 = new(@"^[0-9]{1,3}(\.[0-9]{1,3}){3}$", RegexOptions.Compiled);
 
     // IPAddress.TryParse also takes shorthand forms, so an IPv4 address is only
     // taken in its full four-part form, and an IPv6 one only with a colon in it.

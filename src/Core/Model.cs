@@ -54,15 +54,16 @@ public sealed record DiffLine(DiffOp Op, string Text, int OldNo, int NewNo);
 
 /// <summary>
 /// One row of a two-pane diff. <see cref="Old"/>/<see cref="New"/> are null on the
-/// side that has nothing to show; <see cref="Changed"/> is derived rather than stored.
+/// side that has nothing to show; <see cref="Changed"/> is derived unless the row is set as changed.
 /// </summary>
 public sealed record DiffPair(int OldNo, string? Old, int NewNo, string? New)
 {
     /// <summary>
     /// A padded row compares a text with null and so counts as changed, while a Same row holds one
-    /// text on both sides.
+    /// text on both sides. A row paired within a run of changes is set as changed, since its two
+    /// lines can differ in their endings alone.
     /// </summary>
-    public bool Changed => Old != New;
+    public bool Changed { get; init; } = Old != New;
 }
 
 public sealed record DiffCount(int Added, int Removed, int Changed)
@@ -239,7 +240,7 @@ public static class Diff
             // has an empty left cell with number 0.
             for (int i = 0; i < n; i++)
                 rows.Add(new DiffPair(i < gone.Count ? gone[i].OldNo : 0, i < gone.Count ? gone[i].Text : null,
-                                      i < come.Count ? come[i].NewNo : 0, i < come.Count ? come[i].Text : null));
+                                      i < come.Count ? come[i].NewNo : 0, i < come.Count ? come[i].Text : null) { Changed = true });
             gone.Clear(); come.Clear();
         }
         foreach (var l in lines)

@@ -146,6 +146,7 @@ public sealed class Workspace(Db db)
         if (Saver.Busy) return false; // our own write, still in progress
         byte[]? current = ReadDisk(out string problem);
         if (problem != "") return false;
+        bool gone = current is null;
         current ??= [];
         // Comparing bytes rather than text catches a change in encoding or line endings that
         // decodes to the same text, and it also lets an empty read match an empty or missing file.
@@ -158,7 +159,7 @@ public sealed class Workspace(Db db)
         // what Alias last knew, not the new bytes.
         RecordExternal(DiskBytes, current, false);
         bool had = Dirty;
-        Missing = false;
+        Missing = gone;
         Accept(current, true);
         // Stale is only set when edits were in hand before the change and still differ from the
         // new disk text; edits that now match the file are not stale.

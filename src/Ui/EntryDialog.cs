@@ -247,7 +247,7 @@ public static class ProfileSwitch
 
         string winner = ConflictDialog.Ask(owner, result.Conflicts, switching: name);
         // Cancelling leaves the file untouched, so the profile stays in its previous state.
-        if (winner == null) return new SaveResult { Code = "cancelled", Message = $"\"{name}\" was left off; nothing was written." };
+        if (winner == null) return new SaveResult { Code = "cancelled", Message = $"\"{name}\" was left {(on ? "off" : "on")}; nothing was written." };
         // Retries with the chosen winner; this second call's result is returned as is, even if it
         // reports another conflict.
         return await App.Work.SwitchProfile(name, on, winner);
