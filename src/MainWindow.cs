@@ -118,11 +118,11 @@ public sealed class MainWindow : System.Windows.Window
         _app.Children.Add(body);
 
         // `_ended` covers the app while it is locked.
-        var top_ = new Grid { Background = Kit.Bg };
-        top_.Children.Add(_app);
+        var root = new Grid { Background = Kit.Bg };
+        root.Children.Add(_app);
         // Added after the app, so it draws over it.
-        top_.Children.Add(_ended);
-        Content = top_;
+        root.Children.Add(_ended);
+        Content = root;
         Licensing.Changed += ShowLicence;
         // Run once here so the window opens with the right lock state and opens a page.
         ShowLicence();

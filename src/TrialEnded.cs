@@ -60,12 +60,12 @@ public sealed class TrialEnded : Border
 
     var scroller = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
     var column = new StackPanel { Width = 660, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 40, 0, 40) };
-    column.Children.Add(Line_(14, MainWindow.Logo(40), T("Alias", 26, bold: true)));
+    column.Children.Add(Row(14, MainWindow.Logo(40), T("Alias", 26, bold: true)));
 
     var card = Card(Stack(12,
       _state,
       _message,
-      Line_(0, _key, activate, buy),
+      Row(0, _key, activate, buy),
       _note
     ), 24);
     column.Children.Add(Gap(card, 26));
@@ -73,7 +73,7 @@ public sealed class TrialEnded : Border
     var outCard = Card(Stack(10,
       T("Entries already in your hosts file keep working", 14, bold: true),
       _outText,
-      Line_(10, restore, off),
+      Row(10, restore, off),
       _outResult
     ), 20);
     column.Children.Add(Gap(outCard, 14));

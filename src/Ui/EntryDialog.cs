@@ -35,7 +35,7 @@ public sealed class EntryDialog : DialogBase
         Body.Children.Add(Field("IP address", _ip, "IPv4 such as 127.0.0.1, or IPv6 such as ::1"));
         Body.Children.Add(Field("Host name(s)", _names, "Several names for the same address: separate them with spaces"));
         Body.Children.Add(Field("Comment (optional)", _comment, null));
-        Body.Children.Add(Kit.Line_(10, _on, Kit.T("On. Off keeps the line in the file, commented out.", 12.5, Kit.Dim)));
+        Body.Children.Add(Kit.Row(10, _on, Kit.T("On. Off keeps the line in the file, commented out.", 12.5, Kit.Dim)));
 
         OkButton.Content = "Done";
         // A new line starts on the address; an existing one starts on the names, the field more

@@ -100,7 +100,7 @@ public sealed class HostsPage : PageBase
 
         _views = Kit.Pills(new[] { ("Table", 0), ("Text", 1) }, 0, v => SetView(v == 1));
         _search.TextChanged += (_, _) => RebuildRows();
-        _searchRow = Kit.Line_(8, new UIElement[] { _count, Kit.Glyph("\uE721", 14), _search });
+        _searchRow = Kit.Row(8, new UIElement[] { _count, Kit.Glyph("\uE721", 14), _search });
         var viewRow = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };
         DockPanel.SetDock(_searchRow, Dock.Right);
         viewRow.Children.Add(_searchRow);

@@ -36,7 +36,7 @@ public sealed class LicencePage : PageBase
         _update = Kit.Titled("A newer Alias", Kit.Stack(10, _updateText, install, _updateNote));
         Content = Kit.Stack(14,
             Kit.Card(Kit.Stack(6, _state, _message, _version), 20),
-            Kit.Titled("Licence key", Kit.Stack(10, Kit.Line_(10, _key, activate), _note, Kit.Line_(10, buy, manage))),
+            Kit.Titled("Licence key", Kit.Stack(10, Kit.Row(10, _key, activate), _note, Kit.Row(10, buy, manage))),
             _update);
         Licensing.Changed += Refresh;
     }

@@ -297,7 +297,7 @@ namespace Alias.Ui
                 Kit.Titled("Behaviour", Kit.Stack(4,
                     _autostart, _notify,
                     Kit.T("The notice is worded as a notice, not an alarm: VPNs, Docker, Tailscale and ad blockers all edit the hosts file, and so does malware. Every such change is recorded in History whether or not the notice is shown.", 12, Kit.Faint, false, true))),
-                Kit.Titled("The hosts file", Kit.Stack(12, _facts, Kit.Line_(10, flush, folder, dataFolder, _flushNote))),
+                Kit.Titled("The hosts file", Kit.Stack(12, _facts, Kit.Row(10, flush, folder, dataFolder, _flushNote))),
                 Kit.Titled("How Alias treats the file", notice)
             );
         }
