@@ -53,7 +53,7 @@ public sealed class HostLine
         {
             var begin = BeginMark.Match(raw);
             // A marker with an empty name does not count and is read as an ordinary comment.
-            if (begin?.Success == true && begin.Groups[1].Length > 0)
+            if (begin.Success && begin.Groups[1].Length > 0)
             {
                 line.Kind = LineKind.Begin;
                 line.Marker = begin.Groups[1].Value;
@@ -61,7 +61,7 @@ public sealed class HostLine
             }
 
             var end = EndMark.Match(raw);
-            if (end?.Success == true && end.Groups[1].Length > 0)
+            if (end.Success && end.Groups[1].Length > 0)
             {
                 line.Kind = LineKind.End;
                 line.Marker = end.Groups[1].Value;

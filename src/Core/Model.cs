@@ -84,7 +84,7 @@ public static class Diff
 {
     const int Cap = 3000;
 
-    public static (string[] Rows, string[] Keys) Split(string text)
+    public static (string[] Keys, string[] Shown) Split(string text)
     {
         var doc = HostsDoc.Parse(text);
         return (doc.Lines.Select(l => l.Raw + l.Eol).ToArray(), doc.Lines.Select(l => l.Raw).ToArray());
@@ -113,13 +113,12 @@ public static class Diff
         for (int i = 0; i < head; i++) lines.Add(new DiffLine(DiffOp.Same, oshow[i], i + 1, i + 1));
         foreach (var (op, a, b) in Myers(os, head, os.Length - tail, ns, head, ns.Length - tail))
         {
-            var op2 = op switch
+            lines.Add(op switch
             {
                 DiffOp.Same => new DiffLine(op, oshow[a], a + 1, b + 1),
-                DiffOp.Remove => new DiffLine(op, Show(oshow[a], os[a]), a + 1, 0),
-                _ => new DiffLine(op, Show(nshow[b], ns[b]), 0, b + 1),
-            };
-            lines.Add(op2);
+                DiffOp.Remove => new DiffLine(op, oshow[a], a + 1, 0),
+                _ => new DiffLine(op, nshow[b], 0, b + 1),
+            });
         }
         for (int i = 0; i < tail; i++)
         {
@@ -128,8 +127,6 @@ public static class Diff
         }
         return lines;
     }
-
-    static string Show(string shown, string key) => shown;
 
     /// <summary>Myers over keys; past <see cref="Cap"/> edits the whole range is shown as removed and added.</summary>
     static List<(DiffOp Op, int A, int B)> Myers(string[] a, int a0, int a1, string[] b, int b0, int b1)

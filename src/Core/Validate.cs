@@ -32,7 +32,7 @@ public static class Validate
         {
             var line = doc.Lines[i];
             if (line.Kind == LineKind.Invalid)
-                issues.Add(new Issue(true, i, line.Problem!, false));
+                issues.Add(new Issue(true, i, line.Problem, false));
 
             if (line.Kind != LineKind.Entry)
                 continue;
