@@ -47,12 +47,12 @@ public partial class App
 		// The folder can be named in an environment variable (tests do it) - and
 		// that has to be in the mutex name, or two test instances on different
 		// folders would still fight over the one mutex and block each other.
-		string dataDir;
+		string dataDir = Environment.GetEnvironmentVariable("ALIAS_DATA_DIR") ?? "";
 		// The mutex is named after the data folder only when ALIAS_DATA_DIR is set; otherwise it
 		// is the plain name. The folder is lowercased before hashing, so two spellings that differ
 		// only in case give the same name. Only the first 10 hex characters of the SHA-1 are kept,
 		// which is 40 bits.
-		string name = @"Local\Alias.App" + ((dataDir = Environment.GetEnvironmentVariable("ALIAS_DATA_DIR") ?? "").Length > 0 ? "." + Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(dataDir.ToLowerInvariant()))).Substring(0, 10) : "");
+		string name = @"Local\Alias.App" + (dataDir.Length > 0 ? "." + Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(dataDir.ToLowerInvariant()))).Substring(0, 10) : "");
 
 		// The mutex starts out owned by this process, and first is false when another process
 		// already holds it. It is kept in _single so it lives as long as the app does.
@@ -163,8 +163,7 @@ public partial class App
 
 	public static void QuitForUpdate()
 	{
-		var app = (App)Current;
-		app.Quit();
+		((App)Current).Quit();
 	}
 
 	/// <summary>The workspace restarts (the licence flipped) and every page
@@ -300,8 +299,7 @@ public partial class App
 				}
 				if (profiles.Count == 0)
 				{
-					var none = new System.Windows.Forms.ToolStripMenuItem("No profiles yet") { Enabled = false };
-					menu.Items.Add(none);
+					menu.Items.Add(new System.Windows.Forms.ToolStripMenuItem("No profiles yet") { Enabled = false });
 				}
 			}
 			catch (Exception e) { Log.Write("Menu: " + e.Message); }

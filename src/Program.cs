@@ -2,7 +2,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Alias.Core;
-using Clip = System.Windows.Forms.Clipboard;
 
 namespace Alias;
 
@@ -114,10 +113,8 @@ public static class Program
 
       case "--add":
         var addition = ws.AddLines($"{Need(1)} {Need(2).Replace(',', ' ')}", Need(1), after("--group", 1) ?? "");
-        var added = addition.added;
-        var addWarnings = addition.rejected;
         // If nothing was added, the warnings are reported as a failure and no save is attempted.
-        return added == 0 ? report(new { warnings = addWarnings }, false)
+        return addition.added == 0 ? report(new { warnings = addition.rejected }, false)
           : saved(Sync(ws.Save()));
 
       case "--import":
