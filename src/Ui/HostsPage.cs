@@ -33,7 +33,7 @@ public sealed class HostsPage : PageBase
     };
     private readonly TextEditor _editor = new()
     {
-        FontFamily = new FontFamily("Consolas"),
+        FontFamily = Kit.Mono,
         FontSize = 13.5,
         ShowLineNumbers = true,
         Background = Brushes.Transparent, Foreground = Kit.Fg,
@@ -96,7 +96,7 @@ public sealed class HostsPage : PageBase
         _banner = Kit.Card(bannerRow, padding: 12);
         _banner.BorderBrush = Kit.Watch;
         _banner.Margin = new Thickness(0, 0, 0, 10);
-        _bannerDetail.FontFamily = new FontFamily("Consolas");
+        _bannerDetail.FontFamily = Kit.Mono;
 
         _views = Kit.Pills(new[] { ("Table", 0), ("Text", 1) }, 0, v => SetView(v == 1));
         _search.TextChanged += (_, _) => RebuildRows();
@@ -107,7 +107,7 @@ public sealed class HostsPage : PageBase
         viewRow.Children.Add(_views);
 
         _quickIp.Text = "127.0.0.1";
-        _quickIp.FontFamily = new FontFamily("Consolas");
+        _quickIp.FontFamily = Kit.Mono;
         var add = new Button { Content = "Add" };
         add.Click += (_, _) => QuickAdd();
         _quickName.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Enter) QuickAdd(); };

@@ -133,7 +133,7 @@ public sealed class ChangeVm
 /// </summary>
 sealed class HostsColorizer : DocumentColorizingTransformer
 {
-    static readonly Typeface Bold = new Typeface(new FontFamily("Consolas"), FontStyles.Normal, FontWeights.Bold, FontStretches.Normal);
+    static readonly Typeface Bold = new Typeface(Kit.Mono, FontStyles.Normal, FontWeights.Bold, FontStretches.Normal);
 
     protected override void ColorizeLine(DocumentLine line)
     {
