@@ -23,7 +23,7 @@ public static class Validate
     public static List<Issue> Check(HostsDoc doc, string? encoding = null)
     {
         var issues = new List<Issue>();
-        var tops = doc.Groups();
+        var groups = doc.Groups();
 
         // Every active name, with the profile it is in and where.
         var seen = new Dictionary<string, List<Side>>();
@@ -52,7 +52,7 @@ public static class Validate
                 string key = f + name;
                 if (!seen.TryGetValue(key, out var list))
                     seen[key] = list = new List<Side>();
-                list.Add(new Side(tops[i], ipKey, i));
+                list.Add(new Side(groups[i], ipKey, i));
             }
         }
 
@@ -98,14 +98,14 @@ public static class Validate
     /// <summary>Which names are given two addresses by different profiles.</summary>
     public static List<Conflict> Conflicts(HostsDoc doc)
     {
-        var tops = doc.Groups();
+        var groups = doc.Groups();
         var byName = new Dictionary<string, List<Side>>();
         foreach (var (name, ip, i) in doc.Active())
         {
             string key = (Hosts.IsV6(ip) ? "6" : "4") + Hosts.NameKey(name);
             if (!byName.TryGetValue(key, out var list))
                 byName[key] = list = new List<Side>();
-            list.Add(new Side(tops[i], Hosts.IpKey(ip), i));
+            list.Add(new Side(groups[i], Hosts.IpKey(ip), i));
         }
         return byName.Where(p => p.Value.Select(s => s.Ip).Distinct().Count() > 1
                 && p.Value.Select(s => s.Group).Distinct(StringComparer.OrdinalIgnoreCase).Count() > 1)

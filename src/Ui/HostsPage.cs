@@ -196,13 +196,13 @@ public sealed class HostsPage : PageBase
         var drop = new Grid();
         drop.Children.Add(_list);
         drop.Children.Add(_dropLine);
-        var tableGrid = new DockPanel();
+        var table = new DockPanel();
         DockPanel.SetDock(header, Dock.Top);
         DockPanel.SetDock(divider, Dock.Top);
-        tableGrid.Children.Add(header);
-        tableGrid.Children.Add(divider);
-        tableGrid.Children.Add(drop);
-        _tableCard = Kit.Card(tableGrid, padding: 12);
+        table.Children.Add(header);
+        table.Children.Add(divider);
+        table.Children.Add(drop);
+        _tableCard = Kit.Card(table, padding: 12);
 
         _editor.Options.ConvertTabsToSpaces = false;
         _editor.Options.EnableHyperlinks = false;
@@ -438,13 +438,13 @@ public sealed class HostsPage : PageBase
         if (offerNew)
         {
             menu.Items.Add(new Separator());
-            var neu = new MenuItem { Header = "New profile…" };
-            neu.Click += (_, _) =>
+            var newProfile = new MenuItem { Header = "New profile…" };
+            newProfile.Click += (_, _) =>
             {
                 string? name = PromptDialog.Ask(Window.GetWindow(this), "New profile", "Name of the profile", "", "Create", n => W.NameProblem(n, 0));
                 if (name is not null) Regroup("\n" + name);
             };
-            menu.Items.Add(neu);
+            menu.Items.Add(newProfile);
         }
         else if (W.Profiles().Any(p => W.Doc.FindBlock(p.Name) is null))
         {
@@ -724,16 +724,16 @@ public sealed class HostsPage : PageBase
 
     private void Keys(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        bool c = (System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Control) != 0;
-        if (c && e.Key == System.Windows.Input.Key.S) { e.Handled = true; _ = Save(); return; }
+        bool ctrl = (System.Windows.Input.Keyboard.Modifiers & System.Windows.Input.ModifierKeys.Control) != 0;
+        if (ctrl && e.Key == System.Windows.Input.Key.S) { e.Handled = true; _ = Save(); return; }
         // Ctrl+S works everywhere. The shortcuts below are left to the editor or text box when
         // either has the keys, so typing there is not taken over.
         if (_textView || System.Windows.Input.Keyboard.FocusedElement is TextBox) return;
-        if (c && e.Key == System.Windows.Input.Key.Z) { Undo(); e.Handled = true; return; }
-        if (c && e.Key == System.Windows.Input.Key.Y) { Redo(); e.Handled = true; return; }
-        if (c && e.Key == System.Windows.Input.Key.D) { Duplicate(); e.Handled = true; return; }
-        if (c && e.Key == System.Windows.Input.Key.V) { PasteLines(); e.Handled = true; return; }
-        if (c && e.Key == System.Windows.Input.Key.F) { _search.Focus(); e.Handled = true; return; }
+        if (ctrl && e.Key == System.Windows.Input.Key.Z) { Undo(); e.Handled = true; return; }
+        if (ctrl && e.Key == System.Windows.Input.Key.Y) { Redo(); e.Handled = true; return; }
+        if (ctrl && e.Key == System.Windows.Input.Key.D) { Duplicate(); e.Handled = true; return; }
+        if (ctrl && e.Key == System.Windows.Input.Key.V) { PasteLines(); e.Handled = true; return; }
+        if (ctrl && e.Key == System.Windows.Input.Key.F) { _search.Focus(); e.Handled = true; return; }
         if (e.Key == System.Windows.Input.Key.Delete && _list.SelectedItems.Count > 0) { Delete(); e.Handled = true; return; }
         if (e.Key == System.Windows.Input.Key.Enter && _list.SelectedItems.Count > 0) { EditSelected(); e.Handled = true; return; }
         // Space sets every selected row to the opposite of the first selected row's state, rather

@@ -30,7 +30,7 @@ namespace Alias.Ui
         private bool _busy, _loading;
         private string _signature = "";
 
-        public HistoryPage() : base()
+        public HistoryPage()
         {
             _versions = new ListBox { Style = (Style)System.Windows.Application.Current.FindResource("Rows") };
             _diff = new ListBox { Style = (Style)System.Windows.Application.Current.FindResource("Rows") };
@@ -67,7 +67,7 @@ namespace Alias.Ui
             headsGrid.Children.Add(_rightTitle);
 
             // One block for the header and the diff, so they share a background.
-            var material = new DockPanel();
+            var detail = new DockPanel();
             var buttonArea = new DockPanel();
             _restore.VerticalAlignment = VerticalAlignment.Top;
             DockPanel.SetDock(_restore, Dock.Right);
@@ -79,17 +79,17 @@ namespace Alias.Ui
             panels.Children.Add(againstPills);
             panels.Children.Add(wholePills);
 
-            foreach (var scrolled in new FrameworkElement[] { buttonArea, panels, headsGrid })
+            foreach (var above in new FrameworkElement[] { buttonArea, panels, headsGrid })
             {
-                DockPanel.SetDock(scrolled, Dock.Top);
-                material.Children.Add(scrolled);
+                DockPanel.SetDock(above, Dock.Top);
+                detail.Children.Add(above);
             }
-            material.Children.Add(_diff);
+            detail.Children.Add(_diff);
 
             var inner = new Grid();
             inner.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(330) });
             inner.ColumnDefinitions.Add(new ColumnDefinition());
-            var right = Kit.Card(material, padding: 16);
+            var right = Kit.Card(detail, padding: 16);
             right.Margin = new Thickness(14, 0, 0, 0);
             Grid.SetColumn(right, 1);
             inner.Children.Add(list);
