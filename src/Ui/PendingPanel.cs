@@ -48,8 +48,8 @@ public sealed class PendingPanel : Border
             // Issues may have changed since the button was shown; nothing to settle means no
             // dialog.
             if (list.Count == 0) return;
-            var d = ConflictDialog.Ask(Window.GetWindow(this), list, "");
-            if (d != null) W.Edit(doc => Validate.Resolve(doc, d));
+            var winner = ConflictDialog.Ask(Window.GetWindow(this), list, "");
+            if (winner != null) W.Edit(doc => Validate.Resolve(doc, winner));
         };
         var buttons = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Top };
         buttons.Children.Add(_resolve);
