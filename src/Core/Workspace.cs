@@ -659,12 +659,12 @@ public sealed class Workspace(Db db)
                 (would.Count > 0 ? $" Your unsaved changes would send it to {string.Join(" and ", would)} once saved." : "") + copy;
         }
         var wantKeys = want.Select(s => Hosts.IpKey(s.Ip)).ToList();
-        string names = string.Join(" and ", want.Select(s => $"line {s.Line + 1} ({Hosts.IpKey(s.Ip)})"));
+        string lines = string.Join(" and ", want.Select(s => $"line {s.Line + 1} ({Hosts.IpKey(s.Ip)})"));
         // Any one of the saved addresses appearing among the answers counts as a match; the two
         // kinds are not both required.
         bool match = wantKeys.Any(answers.Contains);
         return whole +
-            (match ? $" That comes from the hosts file, {names}." : $" The hosts file says otherwise on {names}, so something else is answering first, or Windows has not read the file again yet.") +
+            (match ? $" That comes from the hosts file, {lines}." : $" The hosts file says otherwise on {lines}, so something else is answering first, or Windows has not read the file again yet.") +
             (would.Count > 0 && !would.SequenceEqual(wantKeys) ? $" Your unsaved changes would send it to {string.Join(" and ", would)} once saved." : "") + copy;
     }
 }
