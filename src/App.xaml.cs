@@ -292,9 +292,7 @@ public partial class App
 				{
 					var item = new System.Windows.Forms.ToolStripMenuItem(p.Name) { Checked = p.Active };
 					item.ToolTipText = p.Active ? "On. Click to switch off." : "Off. Click to switch on.";
-					// Each item gets its own copy of the profile for its click handler.
-					var captured = p;
-					item.Click += async (_, _) => await SwitchFromTray(captured.Name, !captured.Active);
+					item.Click += async (_, _) => await SwitchFromTray(p.Name, !p.Active);
 					menu.Items.Add(item);
 				}
 				if (profiles.Count == 0)

@@ -212,9 +212,7 @@ public sealed class ConflictDialog : DialogBase
         foreach (string choice in groups)
         {
             var radio = new RadioButton { Content = Where(choice), Style = (Style)Application.Current.FindResource("Pill"), GroupName = group, IsChecked = choice == _winner, Margin = new Thickness(0, 0, 0, 6) };
-            // Copies the loop variable so each handler records its own choice.
-            string c = choice;
-            radio.Checked += delegate { _winner = c; };
+            radio.Checked += delegate { _winner = choice; };
             sides.Children.Add(radio);
         }
         Body.Children.Add(sides);

@@ -89,13 +89,10 @@ public sealed class PendingPanel : Border
         // zero-based, shown as line + 1.
         foreach (var issue in W.Issues.OrderByDescending(i => i.Error).Take(3))
         {
-            // Copied into locals so each click handler captures its own line, not the loop
-            // variable.
-            var (line, msg, isError) = (issue.Line, issue.Message, issue.Error);
-            var t = Kit.T($"{(isError ? "Error" : "Warning")}, line {line + 1}: {msg}", 12.5, isError ? Kit.Bad : Kit.Watch, wrap: true);
+            var t = Kit.T($"{(issue.Error ? "Error" : "Warning")}, line {issue.Line + 1}: {issue.Message}", 12.5, issue.Error ? Kit.Bad : Kit.Watch, wrap: true);
             t.Cursor = System.Windows.Input.Cursors.Hand;
             t.Margin = new Thickness(19, 2, 0, 0);
-            t.MouseLeftButtonUp += (_, _) => _page.SelectLine(line);
+            t.MouseLeftButtonUp += (_, _) => _page.SelectLine(issue.Line);
             _issues.Children.Add(t);
         }
         if (W.Issues.Count > 3)
